@@ -163,10 +163,10 @@ namespace ChatClient
                         ChatMsg tmp = (ChatMsg)mReader.Deserialize(mClient.GetStream());
 
                         switch(tmp.mCmd){
-                            case ChatMsg.eMsgCmd.eCmdEnter:
+                            case ChatMsg.eMsgCmd.CONNECT:
                                 PrintConsole("MEMBER ENTERED CHAT:\t" + tmp.mNickName + "\n\n");
                                 break;
-                            case ChatMsg.eMsgCmd.eCmdExit:
+                            case ChatMsg.eMsgCmd.DISCONNECT:
                                 PrintConsole("MEMBER LEAVED CHAT:\t" + tmp.mNickName + "\n\n");
                                 if(tmp.mUID == 0) //server disconnected, close client
                                 {
@@ -175,10 +175,10 @@ namespace ChatClient
                                 }
                                 break;
 
-                            case ChatMsg.eMsgCmd.eCmdMsg:
+                            case ChatMsg.eMsgCmd.CHAT:
                                 PrintConsole(tmp.mNickName + ":\t" + tmp.mMessage + "\n\n");
                                 break;
-                            case ChatMsg.eMsgCmd.eCmdUsers:
+                            case ChatMsg.eMsgCmd.SHOWUSERS:
                                 PrintConsole("CONNECTED USERS: " + "\n");
 
                                 foreach(User user in tmp.mUsers)

@@ -12,6 +12,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Diagnostics;
+using System.Configuration;
 
 namespace ChatClient
 {
@@ -36,6 +37,10 @@ namespace ChatClient
         private volatile int connected = 0;       //0=socket connection closed, 1=socket connection open
         private BackgroundWorker bw;
         private Socket sock;
+        /// <summary>
+        /// The chat server stream that Frm_Chat reads and writes, set by whoever opens Frm_Chat.
+        /// </summary>
+        public static NetworkStream netStream;
         /// <summary>
         /// Outgoing lines as UTF-8 bytes. Every access goes through sendLock, because the UI thread
         /// enqueues while the worker peeks and dequeues.
@@ -223,7 +228,7 @@ namespace ChatClient
             controlReceiveSocket = listenSock.Accept();
             listenSock.Close();
 
-            IPEndPoint ep = new IPEndPoint(IPAddress.Parse("203.0.113.10"), 9001);
+            IPEndPoint ep = new IPEndPoint(IPAddress.Parse(ConfigurationManager.AppSettings["ServerAddress"]), 9001);
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             // Non-blocking, so Connect returns at once. A WouldBlock error only means the connect
             // is still in progress, and Select later reports when the socket is ready.

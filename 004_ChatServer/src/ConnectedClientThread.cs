@@ -61,7 +61,7 @@ namespace ChatServer
 
                 //Signal it only of messages that have to be sent to other clients (not back to the originator)
                 //Public messages are delivered even to the sender
-                if (msg.mUID != mUID || msg.mCmd == ChatMsg.eMsgCmd.PUBLIC_MESS)
+                if (msg.mUID != mUID || msg.mCmd == ChatMsg.eMsgCmd.CHAT)
                 {
                     //Enque the new message in the queue
                     mOtherMsgs.Enqueue(msg);
@@ -171,7 +171,7 @@ namespace ChatServer
                                 mMsgDelegate(msgIn);
                                 break;
 
-                            case ChatMsg.eMsgCmd.PUBLIC_MESS:
+                            case ChatMsg.eMsgCmd.CHAT:
                                 //Add reception time (server time)
                                 msgIn.mServerTime = DateTime.Now;
 
@@ -182,7 +182,7 @@ namespace ChatServer
                                 mMsgDelegate(msgIn);
                                 break;
 
-                            case ChatMsg.eMsgCmd.GET_USERS:
+                            case ChatMsg.eMsgCmd.SHOWUSERS:
                                 //Add reception time (server time)
                                 msgIn.mServerTime = DateTime.Now;
 
@@ -218,7 +218,7 @@ namespace ChatServer
                             {
                                 case ChatMsg.eMsgCmd.CONNECT:
                                 case ChatMsg.eMsgCmd.DISCONNECT:
-                                case ChatMsg.eMsgCmd.PUBLIC_MESS:
+                                case ChatMsg.eMsgCmd.CHAT:
 
                                     //SERVER TO CLIENT 
                                     //Copy the original command using the original UID

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.Remoting;
-using ChatCoordinator;
+using ChatLibrary;
 
 namespace ChatServer 
 {
