@@ -11,8 +11,14 @@ namespace ChatClient
         /// </summary>
         public static void InvokeIfRequired(this Control control, Action action)
         {
-            if (control.InvokeRequired)
-                control.Invoke(action);
+            // Mono answers InvokeRequired with false for a control whose handle is not made yet
+            // (a list on a tab not shown yet), so the question goes to the nearest parent that
+            // has one, as .NET does.
+            Control target = control;
+            while (!target.IsHandleCreated && target.Parent != null)
+                target = target.Parent;
+            if (target.InvokeRequired)
+                target.Invoke(action);
             else
                 action();
         }

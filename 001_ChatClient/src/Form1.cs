@@ -780,7 +780,7 @@ namespace ChatClient
 
             if (textBox1.PasswordChar != 0)  // Assuming '*' is how you distinguish password mode
             {
-                output = new string('*', output.Length); // Create a string of '*' of same length as original message
+                output = new string('*', output.Length - 1) + "\n"; // A '*' for each character of the message; the newline stays
             }
 
             AppendColoredText(richTextBox1, (showPrompt ? ":" : "") + output, Color.FromArgb(102, 221, 221)); //display text being sent in top RTB
