@@ -65,13 +65,21 @@ namespace ChatTests
         public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-            while (DateTime.Now < end)
+            while (true)
             {
-                if (condition())
-                    return true;
+                try
+                {
+                    if (condition())
+                        return true;
+                }
+                catch (Exception)
+                {
+                    // Not there yet (a file still being written); try again.
+                }
+                if (DateTime.Now > end)
+                    return false;
                 Thread.Sleep(50);
             }
-            return condition();
         }
 
         public static void Close(Form form)
