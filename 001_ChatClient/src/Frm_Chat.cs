@@ -104,7 +104,9 @@ namespace ChatClient
                     }
                     string receiveString = Encoding.Default.GetString(receives, 0, receiveLength);
                     string[] dataSrarray = receiveString.Split('|');
-
+                    // The controls belong to the window's thread, so the message is handled there.
+                    this.Invoke((MethodInvoker)delegate
+                    {
                     if (dataSrarray[0] == "OK")
                     {
                         Add(dataSrarray[1] + "已经加入", 0);
@@ -163,6 +165,7 @@ namespace ChatClient
                         Add(receiveString, 1);
                         ShowTaskBar("消息", receiveString);  
                     }
+                    });
                 }
             }
             catch (Exception ex)
