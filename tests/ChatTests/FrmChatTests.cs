@@ -205,6 +205,48 @@ namespace ChatTests
         }
 
         [Fact]
+        public void FontColourComesFromTheColourDialog()
+        {
+            Ui.AnswerDialog(form, () => Ui.Find<Button>(form, "button1").PerformClick(), "Color", dialog =>
+            {
+                Ui.Field<ColorDialog>(form, "color").Color = System.Drawing.Color.Red;
+                dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+            });
+            Assert.True(Ui.WaitFor(() => Ui.Get(form, () => input.SelectionColor.ToArgb()) == System.Drawing.Color.Red.ToArgb()));
+        }
+
+        [Fact]
+        public void FileOfferIsWrittenForTheSelectedUser()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "notes.txt");
+            File.WriteAllText(file, "notes");
+            Send("LIST|alice|bob|");
+            Assert.True(Ui.WaitFor(() => Users().Length == 2));
+            Ui.Do(form, () => users.SelectedItem = "bob");
+            Ui.AnswerDialog(form, () => Ui.Find<Button>(form, "btnFileTrans").PerformClick(), "请选择要传输的文件", dialog => Ui.ChooseFile(dialog, file));
+            string offer = server.ReadUntil("RQ|");
+            Assert.StartsWith("FILE|bob|alice|", offer);
+            Assert.EndsWith("notes.txt|RQ|", offer);
+        }
+
+        [Fact]
+        public void AcceptedOfferAnswersAcAndReceivesTheFile()
+        {
+            string source = Path.GetTempFileName(), target = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            File.WriteAllText(source, "incoming");
+            Send("FILE|bob|notes.txt|RQ|");
+            Assert.True(Ui.WaitFor(() => Ui.Get(form, () => form.panelFile.Visible)));
+            Ui.AnswerDialog(form, () => Ui.Raise(Ui.Find<Label>(form, "lbAccept"), "OnClick", EventArgs.Empty), "请选择保存位置", dialog => Ui.ChooseFile(dialog, target));
+            string answer = server.ReadUntil("AC|");
+            Assert.StartsWith("FILE|bob|", answer);
+            Assert.EndsWith("|AC|", answer);
+
+            new Sender(source, "127.0.0.1").BeginSend();
+            Assert.True(Ui.WaitFor(() => Ui.Get(form, () => Ui.Find<Label>(form, "lbState").Text) == "文件传输完毕"));
+            Assert.Equal("incoming", File.ReadAllText(target));
+        }
+
+        [Fact]
         public void NotifierShowsWhileMinimisedAndCloseWritesQuit()
         {
             Form notifier = Ui.Field<Form>(form, "taskbarNotifier");

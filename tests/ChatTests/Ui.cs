@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -80,6 +81,26 @@ namespace ChatTests
                     return false;
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>
+        /// Starts an action that opens a modal dialog, without waiting for it, then answers the
+        /// dialog with the given title on its own thread.
+        /// </summary>
+        public static void AnswerDialog(Control owner, Action open, string title, Action<Form> answer)
+        {
+            owner.BeginInvoke(open);
+            Form dialog = null;
+            Assert.True(WaitFor(() => (dialog = Get(owner, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible))) != null), "no dialog " + title);
+            Thread.Sleep(500);
+            Do(dialog, () => answer(dialog));
+        }
+
+        /// <summary>Types a path into an open or save dialog and confirms it.</summary>
+        public static void ChooseFile(Form dialog, string path)
+        {
+            dialog.Controls.OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => c.Top).First().Text = path;
+            dialog.Controls.OfType<Button>().Single(b => b.Text == "Open" || b.Text == "Save").PerformClick();
         }
 
         public static void Close(Form form)
