@@ -17,5 +17,8 @@ class Program
         byte[] conn = Encoding.Default.GetBytes("CONN|" + name + "|");
         Form1.netStream.Write(conn, 0, conn.Length);
         Application.Run(new Frm_Chat(name));
+        // Frm_Chat's Application.Exit ends the program. A Main that returns would make Mono abort
+        // the window's reader thread, whose catch shows the abort in a message box.
+        Environment.Exit(0);
     }
 }
