@@ -66,6 +66,33 @@ namespace ChatTests
         }
 
         [Theory]
+        [InlineData("&Открыть", "Открытие")]
+        [InlineData("&Сохранить", "Сохранение")]
+        [InlineData("&Сохранить как", "Сохранение")]
+        [InlineData("&Печать", "PrintPreviewDialog")]
+        public void FileMenuItemsOpenTheirDialogs(string item, string title)
+        {
+            MyForm form = Ui.Run(() => new MyForm());
+            try
+            {
+                Ui.AnswerDialog(form, () => Item(form, item).PerformClick(), f => f.Text == title || f.GetType().Name == title, dialog => dialog.Close());
+                Assert.True(Ui.WaitFor(() => !Ui.Get(form, () => Application.OpenForms.Cast<Form>().Any(f => f.Visible && (f.Text == title || f.GetType().Name == title)))));
+            }
+            finally { Ui.Close(form); }
+        }
+
+        [Fact]
+        public void AboutShowsAMessageAndExitClosesTheWindow()
+        {
+            MyForm form = Ui.Run(() => new MyForm());
+            Ui.AnswerDialog(form, () => Item(form, "&О програме").PerformClick(), f => f.GetType().Name == "MessageBoxForm", box => box.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick());
+            Assert.True(Ui.Get(form, () => form.Visible));
+
+            Ui.Do(form, () => Item(form, "В&ыход").PerformClick());
+            Assert.True(Ui.WaitFor(() => form.IsDisposed || !Ui.Get(form, () => form.Visible)));
+        }
+
+        [Theory]
         [InlineData("Ok", DialogResult.OK)]
         [InlineData("Cancel", DialogResult.Cancel)]
         public void ChooseDialogButtonsCloseItWithTheirResult(string button, DialogResult expected)

@@ -89,9 +89,14 @@ namespace ChatTests
         /// </summary>
         public static void AnswerDialog(Control owner, Action open, string title, Action<Form> answer)
         {
+            AnswerDialog(owner, open, f => f.Text == title, answer);
+        }
+
+        public static void AnswerDialog(Control owner, Action open, Func<Form, bool> isDialog, Action<Form> answer)
+        {
             owner.BeginInvoke(open);
             Form dialog = null;
-            Assert.True(WaitFor(() => (dialog = Get(owner, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible))) != null), "no dialog " + title);
+            Assert.True(WaitFor(() => (dialog = Get(owner, () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && isDialog(f)))) != null), "no dialog");
             Thread.Sleep(500);
             Do(dialog, () => answer(dialog));
         }
