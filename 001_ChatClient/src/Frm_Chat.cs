@@ -105,7 +105,9 @@ namespace ChatClient
                     string receiveString = Encoding.Default.GetString(receives, 0, receiveLength);
                     string[] dataSrarray = receiveString.Split('|');
                     // The controls belong to the window's thread, so the message is handled there.
-                    this.Invoke((MethodInvoker)delegate
+                    // It goes through the chat box: under Mono the window itself does not know its
+                    // thread yet while Load, which starts this one, runs.
+                    rtb_Context.Invoke((MethodInvoker)delegate
                     {
                     if (dataSrarray[0] == "OK")
                     {
