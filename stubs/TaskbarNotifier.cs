@@ -92,7 +92,8 @@ namespace CustomUIControls
                 e.Graphics.DrawImage(backgroundBitmap, 0, 0);
             if (closeBitmap != null)
                 e.Graphics.DrawImage(closeBitmap, closeLocation);
-            TextRenderer.DrawText(e.Graphics, titleText, new Font(Font, FontStyle.Bold), TitleRectangle, ForeColor, TextFormatFlags.Left);
+            using (Font bold = new Font(Font, FontStyle.Bold))
+                TextRenderer.DrawText(e.Graphics, titleText, bold, TitleRectangle, ForeColor, TextFormatFlags.Left);
             TextRenderer.DrawText(e.Graphics, contentText, Font, ContentRectangle, ForeColor, TextFormatFlags.Left | TextFormatFlags.WordBreak);
         }
 
