@@ -7,7 +7,7 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends $packages
 fi
-[ -S /run/mysqld/mysqld.sock ] || service mariadb start
+mariadb-admin ping > /dev/null 2>&1 || service mariadb start
 mariadb -e "CREATE DATABASE IF NOT EXISTS chatdb;
   CREATE USER IF NOT EXISTS 'chat'@'localhost' IDENTIFIED BY 'chat';
   GRANT ALL PRIVILEGES ON chatdb.* TO 'chat'@'localhost';"
