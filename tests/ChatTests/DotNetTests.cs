@@ -75,8 +75,9 @@ namespace ChatTests
             MyForm form = Ui.Run(() => new MyForm());
             try
             {
-                Ui.AnswerDialog(form, () => Item(form, item).PerformClick(), f => f.Text == title || f.GetType().Name == title, dialog => dialog.Close());
-                Assert.True(Ui.WaitFor(() => !Ui.Get(form, () => Application.OpenForms.Cast<Form>().Any(f => f.Visible && (f.Text == title || f.GetType().Name == title)))));
+                Func<Form, bool> isDialog = f => f.Text == title || f.GetType().Name == title;
+                Ui.AnswerDialog(form, () => Item(form, item).PerformClick(), isDialog, dialog => dialog.Close());
+                Assert.True(Ui.WaitFor(() => !Ui.Get(form, () => Application.OpenForms.Cast<Form>().Any(f => f.Visible && isDialog(f)))));
             }
             finally { Ui.Close(form); }
         }

@@ -130,7 +130,7 @@ namespace ChatTests
             Queue<DateTime> sent = Ui.Field<Queue<DateTime>>(spamMod, "_msgs");
             Ui.Do(form, () =>
             {
-                Ui.Field<object>(form, "floodMod").GetType().GetMethod("ClearMessages").Invoke(Ui.Field<object>(form, "floodMod"), null);
+                Ui.Field<Queue<DateTime>>(Ui.Field<object>(form, "floodMod"), "_msgs").Clear();
                 sent.Clear();
                 for (int i = 0; i < 30; i++)
                     sent.Enqueue(DateTime.UtcNow.AddSeconds(-50 + i));
