@@ -43,7 +43,7 @@ namespace ChatLibrary
 							foreach (DictionaryEntry d in hst)
 							{
 								ChatUser CUser = (ChatUser) d.Value;
-								if(CUser.guid == sms.userTo [i].guid)
+								if((Guid)d.Key == sms.userTo [i].guid)
 								{
 									CUser.GetMessage(sms);
 								}

@@ -36,11 +36,18 @@ class Program
             Console.WriteLine("no message arrived");
 
         foreach (ChatUser user in chat.GetAllUsers())
-            Console.WriteLine("online: " + user.name);
+            Console.WriteLine("online: " + NameOf(user));
 
         anna.name = "anna2";
         chat.ChangeUserName(anna);
         foreach (ChatUser user in chat.GetAllUsers())
-            Console.WriteLine("after rename: " + user.name);
+            Console.WriteLine("after rename: " + NameOf(user));
+    }
+
+    // A user left on the server by a client program that has ended can no longer be asked its name.
+    static string NameOf(ChatUser user)
+    {
+        try { return user.name; }
+        catch (Exception) { return "(a user whose program has ended)"; }
     }
 }

@@ -50,6 +50,13 @@ namespace ChatTests
             try
             {
                 Assert.True(Ui.WaitFor(() => PortOpen(1555), 20000), "ChatServer.exe does not listen on 1555");
+                // A client program registers its users and ends; they stay listed but can no longer be called.
+                string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ChatLibraryExample.exe");
+                using (Process client = Process.Start(new ProcessStartInfo("mono", "\"" + example + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+                {
+                    Assert.Contains("boris got from anna: Hello, boris!", client.StandardOutput.ReadToEnd());
+                    client.WaitForExit();
+                }
                 RegisterClientChannel();
                 Chat chat = (Chat)Activator.GetObject(typeof(Chat), "http://127.0.0.1:1555/DiplomaChat");
                 ChatUser alice = new ChatUser(chat, "alice", Guid.NewGuid());
@@ -62,9 +69,11 @@ namespace ChatTests
 
                 Assert.True(Ui.WaitFor(() => bobGot != null), "bob got nothing");
                 Assert.Equal("alice: hi bob", bobGot);
+                chat.SendMessage(new Sms("still there?", alice, new[] { bob }));
+                Assert.True(Ui.WaitFor(() => bobGot == "alice: still there?"), "bob was dropped after the first message");
                 Thread.Sleep(300);
                 Assert.Null(aliceGot);
-                string[] names = chat.GetAllUsers().Select(u => u.name).ToArray();
+                string[] names = chat.GetAllUsers().Select(u => { try { return u.name; } catch (Exception) { return null; } }).ToArray();
                 Assert.Contains("alice", names);
                 Assert.Contains("bob", names);
             }
