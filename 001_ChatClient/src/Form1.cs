@@ -1009,6 +1009,7 @@ namespace ChatClient
             roomListBox.BackColor = Color.FromArgb(242, 242, 242);
             roomListBox.Dock = DockStyle.Fill;
             roomListBox.Font = new Font("Cascadia Mono", 10.2F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            roomListBox.ForeColor = SystemColors.WindowText;
             roomListBox.FormattingEnabled = true;
             roomListBox.ItemHeight = 18;
             roomListBox.Location = new Point(2, 2);
