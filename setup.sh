@@ -2,7 +2,7 @@
 # One-time setup: Debian packages, MariaDB started, the chat database and user made, schema loaded.
 set -e
 cd "$(dirname "$0")"
-packages="mono-devel libmono-system-windows-forms4.0-cil libmono-system-runtime-serialization-formatters-soap4.0-cil libgdiplus xvfb xauth openbox mariadb-server"
+packages="mono-devel libmono-system-windows-forms4.0-cil libmono-system-runtime-serialization-formatters-soap4.0-cil libgdiplus xvfb xauth openbox fonts-wqy-microhei mariadb-server"
 if ! dpkg -s $packages >/dev/null 2>&1; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends $packages
