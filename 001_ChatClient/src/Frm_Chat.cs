@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
+using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using System.Net.Sockets;
@@ -182,6 +183,7 @@ namespace ChatClient
             this.lbAccept.Visible = false;
             this.lbRefuse.Visible = false;
             lbState.Text = "对方拒绝接收文件！";
+            Application.DoEvents();
             Thread.Sleep(3000);
             panelFile.Visible = false;
         }
@@ -191,6 +193,7 @@ namespace ChatClient
             lbState.Text = sendFile + "传输完毕！";
             this.lbAccept.Visible = false;
             this.lbRefuse.Visible = false;
+            Application.DoEvents();
             Thread.Sleep(3000);
             panelFile.Visible = false;
         }
@@ -353,6 +356,7 @@ namespace ChatClient
         {
             if (e.KeyCode == Keys.Enter && e.Modifiers == Keys.Control)
             {
+                e.SuppressKeyPress = true;
                 this.bt_Send_Click(sender, e);
             }
         }
@@ -415,8 +419,7 @@ namespace ChatClient
                 if (openFile.ShowDialog() == DialogResult.OK)
                 {
                     sendFile = openFile.FileName;
-                    string[] sendFile_split = sendFile.Split('\\');
-                    string str = "FILE|" + listBox.SelectedItem.ToString() + "|" + username + "|" + sendFile_split[sendFile_split.Length - 1] + "|RQ|";
+                    string str = "FILE|" + listBox.SelectedItem.ToString() + "|" + username + "|" + Path.GetFileName(sendFile) + "|RQ|";
                     byte[] fileBytes = Encoding.Default.GetBytes(str);
                     Form1.netStream.Write(fileBytes, 0, fileBytes.Length);
                 }

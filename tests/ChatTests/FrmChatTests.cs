@@ -109,9 +109,10 @@ namespace ChatTests
             Assert.Equal("CHAT|alice| |对所有人说:|hi all|", server.ReadUntil("hi all|"));
             Assert.Equal("", Ui.Get(input, () => input.Text));
 
-            Ui.Do(form, () => { mood.SelectedIndex = 1; input.Text = "smile"; });
-            Ui.Raise(input, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Enter));
+            Ui.Do(form, () => { mood.SelectedIndex = 1; input.Text = "smile"; input.Focus(); SendKeys.SendWait("^{ENTER}"); });
             Assert.Equal("CHAT|alice|微笑的|对所有人说:|smile|", server.ReadUntil("smile|"));
+            Ui.Do(form, Application.DoEvents);
+            Assert.Equal("", Ui.Get(input, () => input.Text));
 
             Send("LIST|alice|bob|");
             Assert.True(Ui.WaitFor(() => Users().Length == 2));
@@ -225,8 +226,7 @@ namespace ChatTests
             Ui.Do(form, () => users.SelectedItem = "bob");
             Ui.AnswerDialog(form, () => Ui.Find<Button>(form, "btnFileTrans").PerformClick(), "请选择要传输的文件", dialog => Ui.ChooseFile(dialog, file));
             string offer = server.ReadUntil("RQ|");
-            Assert.StartsWith("FILE|bob|alice|", offer);
-            Assert.EndsWith("notes.txt|RQ|", offer);
+            Assert.Equal("FILE|bob|alice|notes.txt|RQ|", offer);
         }
 
         [Fact]
