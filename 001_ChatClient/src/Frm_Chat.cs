@@ -183,9 +183,7 @@ namespace ChatClient
             this.lbAccept.Visible = false;
             this.lbRefuse.Visible = false;
             lbState.Text = "对方拒绝接收文件！";
-            Application.DoEvents();
-            Thread.Sleep(3000);
-            panelFile.Visible = false;
+            HidePanelLater();
         }
         private void PanelOV()
         {
@@ -193,9 +191,15 @@ namespace ChatClient
             lbState.Text = sendFile + "传输完毕！";
             this.lbAccept.Visible = false;
             this.lbRefuse.Visible = false;
-            Application.DoEvents();
-            Thread.Sleep(3000);
-            panelFile.Visible = false;
+            HidePanelLater();
+        }
+        // Hides the panel after 3 s; the window goes on painting and reading messages meanwhile.
+        private void HidePanelLater()
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            timer.Interval = 3000;
+            timer.Tick += delegate { timer.Dispose(); panelFile.Visible = false; };
+            timer.Start();
         }
         private void PanelAC() 
         {

@@ -182,7 +182,8 @@ namespace ChatTests
             Assert.False(Ui.Get(form, () => panel.Visible));
 
             Send("FILE|RF|");
-            Assert.True(Ui.WaitFor(() => Ui.Get(form, () => state.Text) == "对方拒绝接收文件！", 15000));
+            Assert.True(Ui.WaitFor(() => Ui.Get(form, () => panel.Visible && state.Text == "对方拒绝接收文件！")));
+            Assert.True(Ui.WaitFor(() => !Ui.Get(form, () => panel.Visible)));
         }
 
         [Fact]
