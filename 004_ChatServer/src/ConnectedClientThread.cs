@@ -22,7 +22,7 @@ namespace ChatServer
         public string mNickName = "";                           //Connected client nickname (default empty)
         public bool mConnected;                                 //Client connection status (default to False)
         public DateTime mConnTime = DateTime.Now;               //Client connection time (default to now)
-        private BinaryFormatter mReader = new BinaryFormatter();
+        private BinaryFormatter mReader = new BinaryFormatter { Binder = new ChatMsgBinder() }; //Builds only the message types
         public int mUID;                                        //Client unique identification (default to 0)
         private Mutex mOtherMsgMutex = new Mutex();             //Mutext to syncronize the access to the message queue
         private int mTimeOut = 1000;                            //Default timeout for the Mutex
@@ -57,7 +57,8 @@ namespace ChatServer
             try
             {
                 //Reserve the Mutex
-                mOtherMsgMutex.WaitOne(mTimeOut);
+                if (!mOtherMsgMutex.WaitOne(mTimeOut))
+                    return false;
 
                 //Signal it only of messages that have to be sent to other clients (not back to the originator)
                 //Public messages are delivered even to the sender
@@ -85,7 +86,8 @@ namespace ChatServer
             try
             {
                 //Reserve the Mutex
-                mOtherMsgMutex.WaitOne(mTimeOut);
+                if (!mOtherMsgMutex.WaitOne(mTimeOut))
+                    return false;
 
                 //Signal it only of messages that have to be sent to other clients (not back to the originator)
                 if (mOtherMsgs.Count > 0)
@@ -199,48 +201,60 @@ namespace ChatServer
                                 break;
                         }
                     }//No, no data
+                    else if (mClient.Client.Poll(0, SelectMode.SelectRead) && mClient.Available == 0)
+                    {//Readable with nothing to read: the client closed the connection
+                        mStop = true;
+                    }
 
 
                     //Check for other messages to send
                     try
                     {
                         //Reserve the Mutex
-                        mOtherMsgMutex.WaitOne(mTimeOut);
-
-                        //There are other clients messages?
-                        if (mOtherMsgs.Count > 0)
+                        if (mOtherMsgMutex.WaitOne(mTimeOut))
                         {
-                            //Extract the message from the queue
-                            ChatMsg msg = mOtherMsgs.Dequeue();
-
-                            //Select the right action on the base of the command
-                            switch (msg.mCmd)
+                            try
                             {
-                                case ChatMsg.eMsgCmd.CONNECT:
-                                case ChatMsg.eMsgCmd.DISCONNECT:
-                                case ChatMsg.eMsgCmd.CHAT:
+                                //There are other clients messages?
+                                if (mOtherMsgs.Count > 0)
+                                {
+                                    //Extract the message from the queue
+                                    ChatMsg msg = mOtherMsgs.Dequeue();
 
-                                    //SERVER TO CLIENT 
-                                    //Copy the original command using the original UID
-                                    ChatMsg msgServ = new ChatMsg(msg.mUID);
-                                    msgServ.mCmd = msg.mCmd;
-                                    msgServ.mNickName = msg.mNickName;
-                                    msgServ.mServerTime = msg.mServerTime;
+                                    //Select the right action on the base of the command
+                                    switch (msg.mCmd)
+                                    {
+                                        case ChatMsg.eMsgCmd.CONNECT:
+                                        case ChatMsg.eMsgCmd.DISCONNECT:
+                                        case ChatMsg.eMsgCmd.CHAT:
+
+                                            //SERVER TO CLIENT 
+                                            //Copy the original command using the original UID
+                                            ChatMsg msgServ = new ChatMsg(msg.mUID);
+                                            msgServ.mCmd = msg.mCmd;
+                                            msgServ.mNickName = msg.mNickName;
+                                            msgServ.mServerTime = msg.mServerTime;
                                     
-                                    //Set time and message, if present.
-                                    msgServ.mMessage = msg.mMessage;
+                                            //Set time and message, if present.
+                                            msgServ.mMessage = msg.mMessage;
 
-                                    //Send to the client
-                                    mReader.Serialize(mClient.GetStream(), msgServ);
-                                    break;
+                                            //Send to the client
+                                            mReader.Serialize(mClient.GetStream(), msgServ);
+                                            break;
+                                    }
+                                }
+                            }
+                            finally
+                            {
+                                //Release the mutex
+                                mOtherMsgMutex.ReleaseMutex();
                             }
                         }
-
-                        //Release the mutex
-                        mOtherMsgMutex.ReleaseMutex();
                     }
-                    catch (Exception) //If something goes wrong in the serialization do nothing
-                    { }
+                    catch (Exception) //If the serialization fails the client is gone: stop it
+                    {
+                        mStop = true;
+                    }
                 }
                 catch (Exception ex)//If something goes wrong close the connection
                 {

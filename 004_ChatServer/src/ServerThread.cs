@@ -21,7 +21,7 @@ namespace ChatServer
         private ISynchronizeInvoke mSyncObject;             //Used to let the server thread print on the mPrintConsole
         private TcpListener mServer;                        //This is the internal instance of the TcpListener used for the server
 
-        //List of the client threads
+        //List of the client threads; the client threads reach it too, so every access locks it
         private List<ConnectedClientThread> mClients = new List<ConnectedClientThread>();              //Server list of connected clients
 
 
@@ -86,14 +86,17 @@ namespace ChatServer
         // all clients message queue so that the main thread for each client will dequeue the message and send it.  
         public void SpreadMsg(ChatMsg msg)
         {
-            //Before to make the broadcast remove from the list of connected clients
-            //all the clients that are no more running
-            CleanClientNotConnected();
+            lock (mClients)
+            {
+                //Before to make the broadcast remove from the list of connected clients
+                //all the clients that are no more running
+                CleanClientNotConnected();
 
-            //Loop on all the clients
-            for (int i = 0; i < mClients.Count; i++)
-            {//Access current client, write the new message, work is done then the client can send it
-                mClients[i].AddOtherClientMessage(msg);
+                //Loop on all the clients
+                for (int i = 0; i < mClients.Count; i++)
+                {//Access current client, write the new message, work is done then the client can send it
+                    mClients[i].AddOtherClientMessage(msg);
+                }
             }
         }
 
@@ -104,10 +107,13 @@ namespace ChatServer
             var list = new List<User>();
 
             //Loop on all the clients
-            for (int i = 0; i < mClients.Count; i++)
-            {//Access current client, add it to the list if it is running
-                if (mClients[i].mRunning) {
-                    list.Add(new User(mClients[i].mNickName, mClients[i].mUID));
+            lock (mClients)
+            {
+                for (int i = 0; i < mClients.Count; i++)
+                {//Access current client, add it to the list if it is running
+                    if (mClients[i].mRunning) {
+                        list.Add(new User(mClients[i].mNickName, mClients[i].mUID));
+                    }
                 }
             }
             //Return result list
@@ -178,16 +184,19 @@ namespace ChatServer
                         //Accept the new client
                         TcpClient client = mServer.AcceptTcpClient();
 
-                        //Before to add the new client thread remove from the list of connected clients
-                        //all the clients that have been disconnected (so we avoid to keep a list too big).
-                        CleanClientNotConnected();
+                        lock (mClients)
+                        {
+                            //Before to add the new client thread remove from the list of connected clients
+                            //all the clients that have been disconnected (so we avoid to keep a list too big).
+                            CleanClientNotConnected();
 
-                        //Calculate the new client UID as the last client UID + 1
-                        int UID = (mClients.Count > 0 ? mClients[mClients.Count - 1].mUID + 1 : 1);
+                            //Calculate the new client UID as the last client UID + 1
+                            int UID = (mClients.Count > 0 ? mClients[mClients.Count - 1].mUID + 1 : 1);
 
-                        //Launch the client thread that deals with this client requests
-                        //This makes us able to serve multiple clients concurrently using a thread for each one
-                        mClients.Add(new ConnectedClientThread(client, UID, GetUsers, SpreadMsg, PrintConsole));
+                            //Launch the client thread that deals with this client requests
+                            //This makes us able to serve multiple clients concurrently using a thread for each one
+                            mClients.Add(new ConnectedClientThread(client, UID, GetUsers, SpreadMsg, PrintConsole));
+                        }
                     }
 
                     //Rest a little bit: wait 100 MS then continue
@@ -195,7 +204,8 @@ namespace ChatServer
                 }
 
                 //Cleanup the connected user not connected
-                CleanClientNotConnected();
+                lock (mClients)
+                    CleanClientNotConnected();
 
                 //On server stop send a message  to all clients to signal the disconnection
                 ChatMsg msg = new ChatMsg(0); //Server id = 0 (clients id is > 0)
@@ -207,8 +217,11 @@ namespace ChatServer
                 //Short wait...give time for the message to spread (100 mS)
                 Thread.Sleep(100);
 
-                //Wait all the client list is empty
-                foreach(ConnectedClientThread client in mClients)
+                //Wait all the client list is empty; the wait is on a copy, so that the clients can still spread messages
+                ConnectedClientThread[] clients;
+                lock (mClients)
+                    clients = mClients.ToArray();
+                foreach(ConnectedClientThread client in clients)
                 {//Signal the stop in the client thread
                     client.mStop = true;
 
@@ -220,17 +233,21 @@ namespace ChatServer
                 }
 
                 //Client list can be cleared
-                mClients.Clear();
+                lock (mClients)
+                    mClients.Clear();
             }
             catch (Exception ex)
             {//Something has gone wrong!
                 Console.WriteLine("ServerThread-Run()-ERROR: " + ex.Message);
+
+                //The server no longer runs, so it can be started again
+                mStarted = false;
             }
             finally
             {//In any case security insurance...
 
-                //Stop listening for new clients
-                mServer.Stop();
+                //Stop listening for new clients (there is no listener if creating it failed)
+                mServer?.Stop();
             }
 
             //Clear server client instance
