@@ -23,8 +23,8 @@ namespace ChatClient
         protected delegate void CloseConnectionDelegate();
 
         
-        //binary formatter to read/write objects in TcpClient's stream
-        private BinaryFormatter mReader = new BinaryFormatter();
+        //binary formatter to read/write objects in TcpClient's stream; it builds only the message types
+        private BinaryFormatter mReader = new BinaryFormatter { Binder = new ChatMsgBinder() };
 
         //queue with messages sent to server
         private Queue<ChatMsg> mMsgs = new Queue<ChatMsg>();
@@ -78,7 +78,8 @@ namespace ChatClient
             //access the message queue
             try
             {
-                mMsgMutex.WaitOne(mTimeOut);
+                if (!mMsgMutex.WaitOne(mTimeOut))
+                    return false;
                 mMsgs.Enqueue(msg);
                 mMsgMutex.ReleaseMutex();
 
@@ -125,7 +126,8 @@ namespace ChatClient
         {
             try
             { 
-                mMsgMutex.WaitOne(mTimeOut);
+                if (!mMsgMutex.WaitOne(mTimeOut))
+                    return false;
                 if(mMsgs.Count > 0)
                 {
                     mMsgMutex.ReleaseMutex();
@@ -190,6 +192,12 @@ namespace ChatClient
                         }
 
                     }
+                    else if (mClient.Client.Poll(0, SelectMode.SelectRead) && mClient.Available == 0)
+                    {
+                        //readable with nothing to read: the server closed the connection
+                        CloseConnection();
+                        break;
+                    }
 
                     //chek if there is someting to send
                     {
@@ -198,16 +206,24 @@ namespace ChatClient
                         try
                         {
 
-                        mMsgMutex.WaitOne(mTimeOut);
-
-                        if(mMsgs.Count > 0)
+                        if (mMsgMutex.WaitOne(mTimeOut))
                         {
-                            tmp = mMsgs.Dequeue();
+                            try
+                            {
+                                if(mMsgs.Count > 0)
+                                {
+                                    //the message leaves the queue only once it is written
+                                    tmp = mMsgs.Peek();
 
-                            mReader.Serialize(mClient.GetStream(), tmp);
+                                    mReader.Serialize(mClient.GetStream(), tmp);
+                                    mMsgs.Dequeue();
+                                }
+                            }
+                            finally
+                            {
+                                mMsgMutex.ReleaseMutex();
+                            }
                         }
-
-                        mMsgMutex.ReleaseMutex();
 
                         }
                         catch (Exception e){}
