@@ -192,6 +192,10 @@ namespace ChatClient
             userListBox.Items.Clear();
             textBox1.InvokeIfRequired(() => textBox1.Focus());
 
+            // The previous session's worker has ended, so its control socket pair is no longer used.
+            controlSendSocket?.Close();
+            controlReceiveSocket?.Close();
+
             bw = new BackgroundWorker();
             bw.DoWork += new DoWorkEventHandler(Bw_DoWork);
 
@@ -258,6 +262,8 @@ namespace ChatClient
             byte[] readBuffer = new byte[8192];
 
             ChatMessageParser parser = new ChatMessageParser();
+            // Keeps the bytes of a character that a read cut off until the next read completes it.
+            Decoder utf8 = Encoding.UTF8.GetDecoder();
 
             while (true)
             {
@@ -280,8 +286,12 @@ namespace ChatClient
                         }
                     }
 
-                    // select will wait until something is ready
-                    Socket.Select(readSockets, writeSockets, null, -1);
+                    // select will wait until something is ready. A failed connect may be reported in
+                    // the error list only; it then ends the session as any socket error does.
+                    List<Socket> errorSockets = new List<Socket> { sock };
+                    Socket.Select(readSockets, writeSockets, errorSockets, -1);
+                    if (errorSockets.Count > 0)
+                        throw new SocketException((int)sock.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error));
 
                     // deal with the control socket
                     if (readSockets.Contains(controlReceiveSocket))
@@ -325,7 +335,9 @@ namespace ChatClient
                                 }
                             }
 
-                            string receivedData = Encoding.UTF8.GetString(filteredBuffer, 0, filteredLength);
+                            char[] receivedChars = new char[utf8.GetCharCount(filteredBuffer, 0, filteredLength)];
+                            utf8.GetChars(filteredBuffer, 0, filteredLength, receivedChars, 0);
+                            string receivedData = new string(receivedChars);
                             parser.AppendData(receivedData);
 
                             // One read can hold several frames or only part of one. The parser
@@ -377,8 +389,11 @@ namespace ChatClient
                                 // Dequeue the original message
                                 sendQueue.Dequeue();
 
-                                // Enqueue the remainder
+                                // Enqueue the remainder, then move the lines that were queued behind the
+                                // original to the back again, so the remainder is sent first
                                 sendQueue.Enqueue(remainder);
+                                for (int n = sendQueue.Count - 1; n > 0; n--)
+                                    sendQueue.Enqueue(sendQueue.Dequeue());
                             }
                         }
                     }
@@ -394,7 +409,11 @@ namespace ChatClient
                 }
                 catch (Exception ex)
                 {
+                    // An unreadable frame ends the session too, so Connect works again.
+                    connected = 0;
                     DebugLog($"[Debug] Unexpected exception: {ex.Message}");
+                    sock?.Close();
+                    WriteRichTextBox(richTextBox2, "Connection closed.\n");
                     break;
                 }
             }
@@ -528,9 +547,9 @@ namespace ChatClient
 
         private void ClearInRoomUserList()
         {
-            roomUsers.Clear();
             checkBox1.InvokeIfRequired(() =>
             {
+                roomUsers.Clear();
                 if (checkBox1.Checked)
                 {
                     userListBox.Items.Clear();

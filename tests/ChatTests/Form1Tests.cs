@@ -99,8 +99,23 @@ namespace ChatTests
             server.Send(first.Take(7).ToArray());
             System.Threading.Thread.Sleep(200);
             byte[] iac = { 255, 251, 1 };
-            server.Send(iac.Concat(first.Skip(7)).Concat(Encoding.UTF8.GetBytes(Frame(0, "two\n") + Frame(0, "три\n"))).ToArray());
+            byte[] rest = iac.Concat(first.Skip(7)).Concat(Encoding.UTF8.GetBytes(Frame(0, "two\n") + Frame(0, "три\n"))).ToArray();
+            // The second read ends inside the two bytes of "и".
+            server.Send(rest.Take(rest.Length - 2).ToArray());
+            System.Threading.Thread.Sleep(200);
+            server.Send(rest.Skip(rest.Length - 2).ToArray());
             Assert.True(Shows(chat, "one\ntwo\nтри\n"));
+        }
+
+        [Fact]
+        public void UnreadableFrameClosesTheConnectionAndConnectWorksAgain()
+        {
+            Connect();
+            Send("abcd efgh what");
+            Assert.True(Shows(info, "Connection closed."));
+            Connect();
+            Send(Frame(0, "again\n"));
+            Assert.True(Shows(chat, "again"));
         }
 
         [Fact]
