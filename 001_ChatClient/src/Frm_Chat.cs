@@ -76,9 +76,24 @@ namespace ChatClient
                 while (IsConnect)
                 {
                     int headerLength = Form1.netStream.Read(headerBytes, 0, 4);
-                    if (headerLength < 1)
+                    // The four length bytes may come in more than one read
+                    while (headerLength > 0 && headerLength < 4)
                     {
-                        Thread.Sleep(100);
+                        int readLength = Form1.netStream.Read(headerBytes, headerLength, 4 - headerLength);
+                        if (readLength < 1)
+                        {
+                            break;
+                        }
+                        headerLength += readLength;
+                    }
+                    if (headerLength < 4)
+                    {
+                        // The server closed the connection; the user is told unless he is the one leaving
+                        if (IsConnect)
+                        {
+                            rtb_Context.Invoke((MethodInvoker)delegate { Add("与服务器的连接已断开", 0); });
+                        }
+                        IsConnect = false;
                         continue;
                     }
                     int streamLength = BitConverter.ToInt32(headerBytes, 0);
@@ -347,9 +362,13 @@ namespace ChatClient
         //窗体一旦关闭就断开与服务器连接
         private void Frm_Chat_FormClosed(object sender, FormClosedEventArgs e)
         {
-            string str = "QUIT|" + username + "|";
-            byte[] send = Encoding.Default.GetBytes(str);
-            Form1.netStream.Write(send, 0, send.Length);
+            // Not again after the close button or a closed connection
+            if (IsConnect)
+            {
+                string str = "QUIT|" + username + "|";
+                byte[] send = Encoding.Default.GetBytes(str);
+                Form1.netStream.Write(send, 0, send.Length);
+            }
             IsConnect = false;
             Application.Exit();
         }
@@ -408,7 +427,7 @@ namespace ChatClient
 
         private void Frm_Chat_Resize(object sender, EventArgs e)
         {
-            if (WindowState == FormWindowState.Minimized)
+            if (WindowState == FormWindowState.Minimized && recordFrm != null)
             {
                 recordFrm.WindowState = FormWindowState.Minimized;
             }
@@ -444,6 +463,10 @@ namespace ChatClient
             if (saveFile.ShowDialog() == DialogResult.OK)
             {
                 receiveFileName = saveFile.FileName;
+            }
+            else
+            {
+                return;
             }
             IPAddress ipAddress = GetIP();
             string str = "FILE|" + this.sendName + "|" + ipAddress.ToString() + "|AC|";
@@ -487,7 +510,8 @@ namespace ChatClient
         private IPAddress GetIP() 
         {
             IPAddress[] ips = Dns.GetHostAddresses(Dns.GetHostName());
-            return ips[0];
+            // The Receiver listens on IPv4
+            return Array.Find(ips, ip => ip.AddressFamily == AddressFamily.InterNetwork) ?? ips[0];
         }
 
         private void lbAccept_MouseEnter(object sender, EventArgs e)

@@ -41,8 +41,8 @@ namespace ChatTests
         {
             Ui.Close(form);
             server.Dispose();
-            // Frm_Chat's reader thread sees the end of the stream, then its closed window within
-            // its 100 ms poll, and ends before the stream goes away.
+            // Frm_Chat's reader thread sees the end of the stream and, its window closed, ends
+            // before the stream goes away.
             System.Threading.Thread.Sleep(300);
             client.Close();
         }
@@ -89,6 +89,20 @@ namespace ChatTests
             Assert.True(Shows("有错误发生no such user"));
             Assert.Equal(new[] { "alice", "carl", "dora" }, Users());
             Assert.Contains("显示当前用户列表", Ui.Get(context, () => context.Text));
+        }
+
+        [Fact]
+        public void HeaderSplitAcrossReadsIsReadWholeAndAClosedConnectionIsShown()
+        {
+            byte[] body = Encoding.UTF8.GetBytes("OK|alice|");
+            byte[] message = BitConverter.GetBytes(body.Length).Concat(body).ToArray();
+            server.Send(message.Take(2).ToArray());
+            System.Threading.Thread.Sleep(200);
+            server.Send(message.Skip(2).ToArray());
+            Assert.True(Shows("alice已经加入"));
+
+            server.Client.Close();
+            Assert.True(Shows("与服务器的连接已断开"));
         }
 
         [Fact]
@@ -237,6 +251,10 @@ namespace ChatTests
             File.WriteAllText(source, "incoming");
             Send("FILE|bob|notes.txt|RQ|");
             Assert.True(Ui.WaitFor(() => Ui.Get(form, () => form.panelFile.Visible)));
+            // Cancel in the save dialog accepts nothing yet.
+            Ui.AnswerDialog(form, () => Ui.Raise(Ui.Find<Label>(form, "lbAccept"), "OnClick", EventArgs.Empty), "请选择保存位置", dialog => dialog.Controls.OfType<Button>().Single(b => b.Text == "Cancel").PerformClick());
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(0, server.Client.Available);
             Ui.AnswerDialog(form, () => Ui.Raise(Ui.Find<Label>(form, "lbAccept"), "OnClick", EventArgs.Empty), "请选择保存位置", dialog => Ui.ChooseFile(dialog, target));
             string answer = server.ReadUntil("AC|");
             Assert.StartsWith("FILE|bob|", answer);
