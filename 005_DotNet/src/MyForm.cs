@@ -78,7 +78,7 @@ namespace DotNet
 			dlgSave.OverwritePrompt = true;
 			dlgSave.Filter =  @"some|*.smm|Все файлы|*.*";
 			dlgSave.FilterIndex = 1;
-			dlgSave.DefaultExt = "prt";
+			dlgSave.DefaultExt = "smm";
 			dlgSave.Title = "Сохранение";
 
 			dlgPrint = new PrintPreviewDialog();
@@ -151,7 +151,7 @@ namespace DotNet
 			mnuFile.MenuItems.Add(new MyMenuItem("-"));
 
 			mnuFileExit = new MyMenuItem("В&ыход"); 
-			mnuFileExit.Shortcut = Shortcut.CtrlX;
+			mnuFileExit.Shortcut = Shortcut.AltF4;
 			mnuFileExit.StatusBarText = "Выход из программы";
 			mnuFileExit.Click += new EventHandler(mnuFileExit_Click);
 			mnuFile.MenuItems.Add(mnuFileExit);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DotNet;
 using Xunit;
@@ -87,6 +88,15 @@ namespace ChatTests
         {
             MyForm form = Ui.Run(() => new MyForm());
             Ui.AnswerDialog(form, () => Item(form, "&О програме").PerformClick(), f => f.GetType().Name == "MessageBoxForm", box => box.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick());
+            Assert.True(Ui.Get(form, () => form.Visible));
+
+            // Ctrl+X, the usual cut key, does not run Exit.
+            Ui.Do(form, () => { form.Activate(); SendKeys.SendWait("^x"); });
+            Assert.True(Ui.Get(form, () => form.Visible));
+
+            // Ctrl+X, the usual cut key, does not run Exit.
+            Message key = Message.Create(IntPtr.Zero, 0x100, (IntPtr)Keys.X, IntPtr.Zero);
+            Ui.Do(form, () => typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { key, Keys.Control | Keys.X }));
             Assert.True(Ui.Get(form, () => form.Visible));
 
             Ui.Do(form, () => Item(form, "В&ыход").PerformClick());
