@@ -122,7 +122,7 @@ namespace ChatServer
                     if (mClient.Available > 0)
                     {//Yes, there is some data in the TCP stream
 
-                        //­­­­Read incoming message
+                        //Read incoming message
                         ChatMsg msgIn = (ChatMsg)mReader.Deserialize(mClient.GetStream());
 
                         //Select the right action on the base of the command
@@ -132,7 +132,7 @@ namespace ChatServer
                                 //Signal the NickName
                                 mNickName = msgIn.mNickName;
 
-                                //­Add reception time (server time)
+                                //Add reception time (server time)
                                 msgIn.mServerTime = DateTime.Now;
 
                                 //Set the new client UID and signal it
@@ -154,7 +154,7 @@ namespace ChatServer
                                 break;
 
                             case ChatMsg.eMsgCmd.DISCONNECT:
-                                //­Add reception time (server time)
+                                //Add reception time (server time)
                                 msgIn.mServerTime = DateTime.Now;
 
                                 //Set the new client UID and signal it
