@@ -146,10 +146,8 @@ namespace ChatClient
         /// </summary>
         private void AddUsernameToHistory(string username)
         {
-            var currentHistory = new List<string>();
-
-            // Start with the username provided
-            currentHistory = usernameComboBox.Items.Cast<string>().ToList();
+            // Start with the names in the combo box
+            var currentHistory = usernameComboBox.Items.Cast<string>().ToList();
             currentHistory.Remove(username);
             currentHistory.Insert(0, username); // Most recent username first
 
@@ -723,7 +721,7 @@ namespace ChatClient
         {
             // KeyData includes modifier keys, so Shift+Enter or Ctrl+Enter does not match and is
             // not sent.
-            if (e.KeyData == Keys.Return || e.KeyData == Keys.Return)
+            if (e.KeyData == Keys.Return)
             {
                 // ignore repeated messages this can happen when holding the key etc.
                 if (enterPressed)
@@ -1211,7 +1209,7 @@ namespace ChatClient
 
         private void textBox1_KeyUp(object sender, KeyEventArgs e)
         {
-            if ((e.KeyData == Keys.Return || e.KeyData == Keys.Return))
+            if (e.KeyData == Keys.Return)
             {
                 // allow next keydown to send again
                 enterPressed = false;
