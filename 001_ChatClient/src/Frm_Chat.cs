@@ -45,10 +45,10 @@ namespace ChatClient
             this.username = user;
             myChatDB = new OleDB();
             string path = Application.StartupPath + "\\skin2.bmp";
-            string pathClsoe = Application.StartupPath + "\\close2.bmp";
+            string pathClose = Application.StartupPath + "\\close2.bmp";
             taskbarNotifier = new CustomUIControls.TaskbarNotifier();
             taskbarNotifier.SetBackgroundBitmap(path, Color.FromArgb(255, 0, 255));
-            taskbarNotifier.SetCloseBitmap(pathClsoe, Color.FromArgb(255, 0, 255), new Point(300, 74));
+            taskbarNotifier.SetCloseBitmap(pathClose, Color.FromArgb(255, 0, 255), new Point(300, 74));
             taskbarNotifier.TitleRectangle = new Rectangle(123, 80, 176, 16);
             taskbarNotifier.ContentRectangle = new Rectangle(116, 97, 197, 22);
             taskbarNotifier.CloseClickable = true;
@@ -69,7 +69,7 @@ namespace ChatClient
         private void ConThread() 
         {
             byte[] receives = new byte[255];
-            byte[] headerBytes = new byte[4]; ;
+            byte[] headerBytes = new byte[4];
             IsConnect = true;
             try
             {
@@ -119,62 +119,62 @@ namespace ChatClient
                         receiveLength += readLength;
                     }
                     string receiveString = Encoding.Default.GetString(receives, 0, receiveLength);
-                    string[] dataSrarray = receiveString.Split('|');
+                    string[] dataArray = receiveString.Split('|');
                     // The controls belong to the window's thread, so the message is handled there.
                     // It goes through the chat box: under Mono the window itself does not know its
                     // thread yet while Load, which starts this one, runs.
                     rtb_Context.Invoke((MethodInvoker)delegate
                     {
-                    if (dataSrarray[0] == "OK")
+                    if (dataArray[0] == "OK")
                     {
-                        Add(dataSrarray[1] + "已经加入", 0);
+                        Add(dataArray[1] + "已经加入", 0);
                     }
-                    else if (dataSrarray[0] == "ERR")
+                    else if (dataArray[0] == "ERR")
                     {
-                        Add("有错误发生" + dataSrarray[1], 0);
+                        Add("有错误发生" + dataArray[1], 0);
                     }
-                    else if (dataSrarray[0] == "LIST")
+                    else if (dataArray[0] == "LIST")
                     {
                         Add("显示当前用户列表", 0);
                         listBox.Items.Clear();
-                        for (int n = 1; n < dataSrarray.Length - 1; n++)
+                        for (int n = 1; n < dataArray.Length - 1; n++)
                         {
-                            listBox.Items.Add(dataSrarray[n].Trim());
+                            listBox.Items.Add(dataArray[n].Trim());
                         }
                     }
-                    else if (dataSrarray[0] == "QUIT")
+                    else if (dataArray[0] == "QUIT")
                     {
-                        if (listBox.Items.IndexOf(dataSrarray[1]) > -1)
+                        if (listBox.Items.IndexOf(dataArray[1]) > -1)
                         {
-                            listBox.Items.Remove(dataSrarray[1]);
+                            listBox.Items.Remove(dataArray[1]);
                         }
-                        Add("用户" + dataSrarray[1] + "退出", 0);
+                        Add("用户" + dataArray[1] + "退出", 0);
                     }
-                    else if (dataSrarray[0] == "JOIN")
+                    else if (dataArray[0] == "JOIN")
                     {
-                        listBox.Items.Add(dataSrarray[1]);
-                        Add("欢迎用户" + dataSrarray[1] + "加入", 0);
-                        ShowTaskBar("用户加入", dataSrarray[1] + "加入");
+                        listBox.Items.Add(dataArray[1]);
+                        Add("欢迎用户" + dataArray[1] + "加入", 0);
+                        ShowTaskBar("用户加入", dataArray[1] + "加入");
                     }
-                    else if (dataSrarray[0] == "FILE")
+                    else if (dataArray[0] == "FILE")
                     {
-                        if (dataSrarray[dataSrarray.Length - 2] == "OV")
+                        if (dataArray[dataArray.Length - 2] == "OV")
                         {
                             this.Invoke(new PanelLog(PanelOV));
                         }
-                        else if (dataSrarray[dataSrarray.Length - 2] == "AC")
+                        else if (dataArray[dataArray.Length - 2] == "AC")
                         {
                             this.Invoke(new PanelLog(PanelAC));
-                            AcceptFileTransfer(dataSrarray[1]);
+                            AcceptFileTransfer(dataArray[1]);
                         }
-                        else if (dataSrarray[dataSrarray.Length - 2] == "RF")
+                        else if (dataArray[dataArray.Length - 2] == "RF")
                         {
                             this.Invoke(new PanelLog(PanelRF));
                         }
                         else 
                         {
-                            receiveFileName = dataSrarray[2];
-                            this.sendName = dataSrarray[1];                           
+                            receiveFileName = dataArray[2];
+                            this.sendName = dataArray[1];                           
                             this.Invoke(new PanelLog(DisplayPanel));                            
                         }
                     }
@@ -355,7 +355,7 @@ namespace ChatClient
             string str = "QUIT|" + username + "|";
             byte[] send = Encoding.Default.GetBytes(str);
             Form1.netStream.Write(send, 0, send.Length);
-            IsConnect = false; ;
+            IsConnect = false;
             Application.Exit();
         }
 
