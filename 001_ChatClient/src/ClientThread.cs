@@ -24,7 +24,7 @@ namespace ChatClient
 
         
         //binary formatter to read/write objects in TcpClient's stream; it builds only the message types
-        private BinaryFormatter mReader = new BinaryFormatter { Binder = new ChatMsgBinder() };
+        private BinaryFormatter mFormatter = new BinaryFormatter { Binder = new ChatMsgBinder() };
 
         //queue with messages sent to server
         private Queue<ChatMsg> mMsgs = new Queue<ChatMsg>();
@@ -162,7 +162,7 @@ namespace ChatClient
                     //chek if some info is avalible from server
                     if(mClient.Available > 0)
                     {
-                        ChatMsg tmp = (ChatMsg)mReader.Deserialize(mClient.GetStream());
+                        ChatMsg tmp = (ChatMsg)mFormatter.Deserialize(mClient.GetStream());
 
                         switch(tmp.mCmd){
                             case ChatMsg.eMsgCmd.CONNECT:
@@ -215,7 +215,7 @@ namespace ChatClient
                                     //the message leaves the queue only once it is written
                                     tmp = mMsgs.Peek();
 
-                                    mReader.Serialize(mClient.GetStream(), tmp);
+                                    mFormatter.Serialize(mClient.GetStream(), tmp);
                                     mMsgs.Dequeue();
                                 }
                             }

@@ -22,7 +22,7 @@ namespace ChatServer
         public string mNickName = "";                           //Connected client nickname (default empty)
         public bool mConnected;                                 //Client connection status (default to False)
         public DateTime mConnTime = DateTime.Now;               //Client connection time (default to now)
-        private BinaryFormatter mReader = new BinaryFormatter { Binder = new ChatMsgBinder() }; //Builds only the message types
+        private BinaryFormatter mFormatter = new BinaryFormatter { Binder = new ChatMsgBinder() }; //Builds only the message types
         public int mUID;                                        //Client unique identification (default to 0)
         private Mutex mOtherMsgMutex = new Mutex();             //Mutext to syncronize the access to the message queue
         private int mTimeOut = 1000;                            //Default timeout for the Mutex
@@ -123,7 +123,7 @@ namespace ChatServer
                     {//Yes, there is some data in the TCP stream
 
                         //Read incoming message
-                        ChatMsg msgIn = (ChatMsg)mReader.Deserialize(mClient.GetStream());
+                        ChatMsg msgIn = (ChatMsg)mFormatter.Deserialize(mClient.GetStream());
 
                         //Select the right action on the base of the command
                         switch (msgIn.mCmd)
@@ -195,7 +195,7 @@ namespace ChatServer
                                 msgIn.mUsers = mGetUserDelegate();
 
                                 //Send the list of clients
-                                mReader.Serialize(mClient.GetStream(), msgIn);
+                                mFormatter.Serialize(mClient.GetStream(), msgIn);
                                 break;
                             default:
                                 break;
@@ -239,7 +239,7 @@ namespace ChatServer
                                             msgServ.mMessage = msg.mMessage;
 
                                             //Send to the client
-                                            mReader.Serialize(mClient.GetStream(), msgServ);
+                                            mFormatter.Serialize(mClient.GetStream(), msgServ);
                                             break;
                                     }
                                 }
