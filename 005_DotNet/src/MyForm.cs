@@ -311,9 +311,9 @@ namespace DotNet
 			tbrMainPrint.ToolTipText = tbrMainPrint.Menu.StatusBarText;
 			tbrMain.Buttons.Add(tbrMainPrint);
 
-			ToolBarButton tbrMainSep4 = new ToolBarButton();
-			tbrMainSep4.Style = ToolBarButtonStyle.Separator;
-			tbrMain.Buttons.Add(tbrMainSep4);
+			ToolBarButton tbrMainSep3 = new ToolBarButton();
+			tbrMainSep3.Style = ToolBarButtonStyle.Separator;
+			tbrMain.Buttons.Add(tbrMainSep3);
 
 			tbrMainAbout = new MyToolBarButton();
 			tbrMainAbout.ImageIndex = 7;
