@@ -106,7 +106,7 @@ namespace ChatClient
                     {
                         if (receiveLength == receives.Length)
                         {
-                            byte[] larger = new byte[(int)Math.Min((long)streamLength, receives.Length * 2L)];
+                            byte[] larger = new byte[(int)Math.Min(streamLength, receives.Length * 2L)];
                             Buffer.BlockCopy(receives, 0, larger, 0, receiveLength);
                             receives = larger;
                         }
