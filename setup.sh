@@ -11,4 +11,4 @@ mariadb-admin ping > /dev/null 2>&1 || service mariadb start
 mariadb -e "CREATE DATABASE IF NOT EXISTS chatdb;
   CREATE USER IF NOT EXISTS 'chat'@'localhost' IDENTIFIED BY 'chat';
   GRANT ALL PRIVILEGES ON chatdb.* TO 'chat'@'localhost';"
-mariadb chatdb < 001_ChatClient/chat.sql
+mariadb chatdb < ChatClient/chat.sql
